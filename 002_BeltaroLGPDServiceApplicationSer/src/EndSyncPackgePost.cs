@@ -1,0 +1,7 @@
+namespace Beltaro.LGPD.Service.ApplicationService
+{
+    public class EndSyncPackgePost
+    {
+        public string ClientId { get; set; }
+    }
+}

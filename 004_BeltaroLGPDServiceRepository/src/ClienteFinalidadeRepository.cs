@@ -1,0 +1,72 @@
+using Beltaro.LGPD.Service.DataAccess;
+using Beltaro.LGPD.Service.Model.Model.Process;
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace Beltaro.LGPD.Service.Repository
+{
+    public class ClienteFinalidadeRepository:BaseRepository
+    {
+        public List<ClienteFinalidade> CreateObjectClienteFinalidade(string codigoCliente)
+        {
+            var listFinalidade = new List<ClienteFinalidade>();
+            SqlUtil sqlUtil = new SqlUtil();
+            DataTable cliente = sqlUtil.ExecuteQueryCmd($" SELECT CODIGO_CLIENTE, CONSENTIDO, CLIENTE.ID_FINALIDADE, FINALIDADE.CODIGO, FINALIDADE.ID_AMBIENTE, "
+                                                       + " CLIENTE.TERMO_VINCULADO, CLIENTE.TERMO_VISUALIZADO, CLIENTE.DATA_HORA "
+                                                       + " FROM CLIENTE_VAR_FINALIDADE CLIENTE JOIN LGPD_FINALIDADE FINALIDADE "
+                                                       + " ON CLIENTE.ID_FINALIDADE = FINALIDADE.ID_FINALIDADE "
+                                                       + $" WHERE CLIENTE.CODIGO_CLIENTE = '{EscapeSql(codigoCliente)}'");
+
+            foreach (DataRow row in cliente.Rows)
+            {
+                ClienteFinalidade cliFin = new ClienteFinalidade();
+                cliFin.CodigoCliente = row["CODIGO_CLIENTE"].ToString();
+                cliFin.Consentido = bool.Parse(row["CONSENTIDO"].ToString());
+                cliFin.IdAmbiente = int.Parse(row["ID_AMBIENTE"].ToString());
+                cliFin.CodigoFinalidade = row["CODIGO"].ToString();
+                cliFin.IdFinalidade = int.Parse(row["ID_FINALIDADE"].ToString());
+                cliFin.TermoVinculado = bool.Parse(row["TERMO_VINCULADO"].ToString());
+                cliFin.TermoVisualizado = bool.Parse(row["TERMO_VISUALIZADO"].ToString());
+                cliFin.DataHora = DateTime.Parse(row["DATA_HORA"].ToString());
+                listFinalidade.Add(cliFin);
+            }
+            return listFinalidade;
+        }
+        public bool InsertClienteFinalidade(Finalidade finalidade, ClientesVarejo clientesVarejo, int id)
+        {
+            SqlUtil sqlUtil = new SqlUtil();
+
+            var consentido = finalidade.Permitido == true ? 1 : 0;
+            var termoVinculado = finalidade.TermoVinculado == true ? 1 : 0;
+            var termoVisualizado = finalidade.TermoVisualizado == true ? 1 : 0;
+            DateTime? dataHora = finalidade.DataHora;
+
+            string sqlCliVarFin =
+                $"insert into CLIENTE_VAR_FINALIDADE(CODIGO_CLIENTE, ID_FINALIDADE, CONSENTIDO, DATA_PARA_TRANSFERENCIA, TERMO_VINCULADO, TERMO_VISUALIZADO, DATA_HORA) " +
+                $"values ('{EscapeSql(clientesVarejo.CODIGO_CLIENTE)}','{id}','{consentido}',getdate(),'{termoVinculado}','{termoVisualizado}','{dataHora}') ";
+            sqlUtil.ExecuteNonQueryCmd(sqlCliVarFin);
+            return true;
+        }
+        public void UpdateClienteFinalidade(Finalidade finalidade, ClientesVarejo clientesVarejo, int id)
+        {
+            SqlUtil sqlUtil = new SqlUtil();
+            var consentido = finalidade.Permitido == true ? 1 : 0;
+            var termoVinculado = finalidade.TermoVinculado == true ? 1 : 0;
+            var termoVisualizado = finalidade.TermoVisualizado == true ? 1 : 0;
+            DateTime? dataHora = finalidade.DataHora;
+            sqlUtil.ExecuteNonQueryCmd($" update cliente_var_finalidade set consentido = {consentido}, "
+                                        + "data_para_transferencia = getdate(), "
+                                        + $" TERMO_VINCULADO = {termoVinculado}, TERMO_VISUALIZADO = {termoVisualizado} ,DATA_HORA = '{dataHora}' "
+                                        + $" where codigo_cliente = '{EscapeSql(clientesVarejo.CODIGO_CLIENTE)}' AND id_finalidade = {id}");
+        }
+        public bool InativaClienteFinalidade(Finalidade finalidade, ClientesVarejo clientesVarejo, int id)
+        {
+            SqlUtil sqlUtil = new SqlUtil();
+
+            string query = $" Update cliente_var_finalidade set INATIVO = 1 where ID_FINALIDADE = {id}  ";
+            sqlUtil.ExecuteNonQueryCmd(query);
+            return true;
+        }
+    }
+}

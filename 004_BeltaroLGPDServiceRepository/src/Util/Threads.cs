@@ -1,0 +1,8 @@
+namespace Beltaro.LGPD.Service.Repository.Util
+{
+    public enum Threads
+    {
+        Download,
+        Upload
+    }
+}
