@@ -12,7 +12,7 @@ namespace Beltaro.LGPD.Service.Repository
         {
         }
 
-        public LogCustomRepository(int lxCodOcorrencia, string descricao, string complemento, string codigoFilial)
+        public LogCustomRepository(int lxCodOcorrencia, string descricao, string complemento, string codigoFilial = "0")
         {
             var versionaDtf = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             descricao = "Versão: " + versionaDtf.FileVersion + " - " + descricao;

@@ -1,0 +1,7 @@
+namespace Beltaro.LGPD.Service.Model.Model.Process
+{
+    public class ReturnPostSolicitationClient
+    {
+        public bool Result { get; set; }
+    }
+}
