@@ -53,6 +53,18 @@ def to_datetime(raw):
     raise ValueError('Conversion failed when converting date and/or time from character string: ' + text)
 
 
+def bit_value(value):
+    if value is None or isinstance(value, int):
+        return None if value is None else int(bool(value))
+    if str(value).strip().lower() in ('1', 'true', '0', 'false'):
+        return int(str(value).strip().lower() in ('1', 'true'))
+    raise ValueError("Conversion failed when converting the varchar value '%s' to data type bit." % value)
+
+
+def datetime_value(value):
+    return None if value is None else to_datetime(str(value).encode('utf-8')).strftime('%Y-%m-%d %H:%M:%S.%f')[:-3]
+
+
 # Result values are typed by the declared type of the schema's columns.
 sqlite3.register_converter('BIT', to_bit)
 sqlite3.register_converter('DATETIME', to_datetime)
@@ -286,8 +298,23 @@ class Server(socketserver.ThreadingTCPServer):
                 try:
                     for statement in statements:
                         db.execute(translate(statement))
-                finally:
+                    self.add_conversions(db)
+                except Exception:
                     db.close()
+                    os.remove(self.path(name))
+                    raise
+                db.close()
+
+    @staticmethod
+    def add_conversions(db):
+        """Triggers that convert what is written into BIT and DATETIME columns as SQL Server does."""
+        tables = [r[0] for r in db.execute("select name from sqlite_master where type = 'table'")]
+        for table in tables:
+            sets = ['[%s] = TSQL_%s([%s])' % (c[1], c[2].upper(), c[1]) for c in db.execute('pragma table_info([%s])' % table)
+                    if c[2].upper() in ('BIT', 'DATETIME')]
+            for event in ('INSERT', 'UPDATE') if sets else ():
+                db.execute('CREATE TRIGGER [%s_%s] AFTER %s ON [%s] BEGIN UPDATE [%s] SET %s WHERE rowid = NEW.rowid; END'
+                           % (table, event, event, table, table, ', '.join(sets)))
 
     def path(self, name):
         return os.path.join(self.options.data, name.lower() + '.db')
@@ -300,6 +327,8 @@ class Server(socketserver.ThreadingTCPServer):
                              check_same_thread=False, timeout=30, isolation_level=None)
         db.create_function('GETDATE', 0, lambda: datetime.datetime.now().strftime('%Y-%m-%d %H:%M:%S.%f')[:-3])
         db.create_function('NEWID', 0, lambda: str(uuid.uuid4()).upper())
+        db.create_function('TSQL_BIT', 1, bit_value)
+        db.create_function('TSQL_DATETIME', 1, datetime_value)
         return db
 
 
