@@ -66,6 +66,9 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
             {
                 if (type.Equals("POST"))
                 {
+                    // The POST is sent through HttpClient: the request above is released, since its
+                    // response is never read and it would hold one of the host's connections.
+                    request.Abort();
                     HttpClient httpClient = new HttpClient();
                     json = data == null ? "" : JsonConvert.SerializeObject(data);
                     HttpResponseMessage response = new HttpResponseMessage();
