@@ -26,6 +26,7 @@ namespace Beltaro.LGPD.Service.Repository
 
                 p.TIPO_VAREJO = row["TIPO_VAREJO"] == null ? "" : row["TIPO_VAREJO"].ToString();
                 p.SEXO = row["SEXO"] == null ? "" : row["SEXO"].ToString();
+                p.PROFISSAO = row["PROFISSAO"] == null ? "" : row["PROFISSAO"].ToString();
                 p.DDD = row["DDD"] == null ? "" : row["DDD"].ToString();
 
                 p.TELEFONE = row["TELEFONE"] == null ? "" : row["TELEFONE"].ToString();

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using Beltaro.LGPD.Service.ApplicationService;
+using Beltaro.LGPD.Service.Model;
+using Beltaro.LGPD.Service.Model.Model.Process;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Beltaro.LGPD.Service.Tests
+{
+    /// <summary>The rules that processing a package (job 6) rests on, through App.ProcessSyncPackages.</summary>
+    [Collection("stand-ins")]
+    public class SyncRulesTests
+    {
+        private readonly StandIns _s;
+        private readonly App _app = new App();
+        private readonly ReshopEnvironment _environment = new ReshopEnvironment { IdAmbiente = 1 };
+
+        public SyncRulesTests(StandIns standIns)
+        {
+            _s = standIns;
+            _s.Reset();
+        }
+
+        private void Process(params Customer[] clientes)
+        {
+            var package = JsonConvert.DeserializeObject<SyncPackageProcess>(StandIns.PackageJson(clientes));
+            package.nomeArquivo = "regras.json";
+            _app.ProcessSyncPackages(_environment, new List<SyncPackageProcess> { package });
+        }
+
+        private string Column(string column, string codigo) => _s.Scalar($"select {column} from CLIENTES_VAREJO where CODIGO_CLIENTE = '{codigo}'");
+
+        [Fact]
+        public void A_customer_whose_data_did_not_change_is_not_written()
+        {
+            _s.AddCustomer("C1", "111");
+
+            Process(StandIns.NewCustomer("111"));
+
+            Assert.Equal("", Column("DATA_PARA_TRANSFERENCIA", "C1"));
+        }
+
+        [Fact]
+        public void Only_changed_columns_are_updated_by_the_rules_for_category_sex_and_phone_types()
+        {
+            _s.AddCustomer("C1", "111");
+            var cliente = StandIns.NewCustomer("111");
+            cliente.Categoria = "";
+            cliente.Sexo = 1;
+            cliente.Telefones = new object[] { new { TipoTelefone = 2, Ddd = "21", Telefone = "98888-0000" }, new { TipoTelefone = 1, Ddd = "31", Telefone = "4444-0000" } };
+
+            Process(cliente);
+
+            Assert.Equal("VIP", Column("TIPO_VAREJO", "C1"));
+            Assert.Equal("M", Column("SEXO", "C1"));
+            Assert.Equal("31 4444-0000 21 98888-0000", $"{Column("DDD", "C1")} {Column("TELEFONE", "C1")} {Column("DDD_CELULAR", "C1")} {Column("CELULAR", "C1")}");
+            Assert.NotEqual("", Column("DATA_PARA_TRANSFERENCIA", "C1"));
+
+            cliente.Sexo = 2;
+            Process(cliente);
+            Assert.Equal("F", Column("SEXO", "C1"));
+        }
+
+        [Fact]
+        public void A_new_consent_is_inserted_and_a_changed_one_updated()
+        {
+            _s.AddCustomer("C1", "111");
+            Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", true)));
+
+            Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", false), StandIns.Purpose(2, "B", true)));
+
+            Assert.Equal("False", _s.Scalar("select CONSENTIDO from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where F.CODIGO = 'A'"));
+            Assert.Equal("True", _s.Scalar("select CONSENTIDO from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where F.CODIGO = 'B'"));
+            Assert.Equal("05/01/2024 10:00:00", System.DateTime.Parse(_s.Scalar("select DATA_HORA from CLIENTE_VAR_FINALIDADE where CODIGO_CLIENTE = 'C1' and CONSENTIDO = 1")).ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+        }
+    }
+}
