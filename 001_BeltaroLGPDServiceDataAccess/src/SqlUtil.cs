@@ -89,7 +89,7 @@ namespace Beltaro.LGPD.Service.DataAccess
         /// Runs against the configured service connection string and never returns false: any
         /// failure propagates as an exception.
         /// </summary>
-        public Boolean ExecuteNonQueryCmd(string cmdSql)
+        public Boolean ExecuteNonQueryCmd(string cmdSql, params SqlParameter[] parameters)
         {
             Boolean result = false;
 
@@ -105,6 +105,7 @@ namespace Beltaro.LGPD.Service.DataAccess
 
                     cmd.Connection = c;
                     cmd.CommandText = cmdSql;
+                    cmd.Parameters.AddRange(parameters);
                     cmd.ExecuteNonQuery();
 
                     result = true;

@@ -559,12 +559,12 @@ namespace Beltaro.LGPD.Service.ApplicationService
                     {
                         clienteFinalidadeRepository.UpdateClienteFinalidade(item, clienteDb, idFinalidade);
                     }
+                }
 
-                    //finalidades a serem removidas
-                    foreach (int idFinalidadeRemovida in finalidadesAtuais)
-                    {
-                        clienteFinalidadeRepository.InativaClienteFinalidade(item, clienteDb, idFinalidadeRemovida);
-                    }
+                //finalidades a serem removidas
+                foreach (int idFinalidadeRemovida in finalidadesAtuais)
+                {
+                    clienteFinalidadeRepository.InativaClienteFinalidade(null, clienteDb, idFinalidadeRemovida);
                 }
             }
             catch (Exception ex)

@@ -3,6 +3,7 @@ using Beltaro.LGPD.Service.Model.Model.Process;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 
 namespace Beltaro.LGPD.Service.Repository
 {
@@ -64,8 +65,8 @@ namespace Beltaro.LGPD.Service.Repository
         {
             SqlUtil sqlUtil = new SqlUtil();
 
-            string query = $" Update cliente_var_finalidade set INATIVO = 1 where ID_FINALIDADE = {id}  ";
-            sqlUtil.ExecuteNonQueryCmd(query);
+            string query = $" Update cliente_var_finalidade set INATIVO = 1 where ID_FINALIDADE = {id}  " + "AND CODIGO_CLIENTE = @CODIGO_CLIENTE";
+            sqlUtil.ExecuteNonQueryCmd(query, new SqlParameter("@CODIGO_CLIENTE", clientesVarejo.CODIGO_CLIENTE));
             return true;
         }
     }

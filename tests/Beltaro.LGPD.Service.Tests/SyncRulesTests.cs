@@ -73,5 +73,21 @@ namespace Beltaro.LGPD.Service.Tests
             Assert.Equal("True", _s.Scalar("select CONSENTIDO from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where F.CODIGO = 'B'"));
             Assert.Equal("05/01/2024 10:00:00", System.DateTime.Parse(_s.Scalar("select DATA_HORA from CLIENTE_VAR_FINALIDADE where CODIGO_CLIENTE = 'C1' and CONSENTIDO = 1")).ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
         }
+        [Fact]
+        public void Consents_left_out_of_a_package_are_inactivated_for_that_customer_only()
+        {
+            _s.AddCustomer("C1", "111");
+            _s.AddCustomer("C2", "222");
+            foreach (var cpf in new[] { "111", "222" })
+                Process(StandIns.NewCustomer(cpf, "Maria", StandIns.Purpose(1, "A", true), StandIns.Purpose(2, "B", true)));
+            string Inativo(string codigo, string finalidade) => _s.Scalar($"select C.INATIVO from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where C.CODIGO_CLIENTE = '{codigo}' and F.CODIGO = '{finalidade}'");
+
+            Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", true), StandIns.Purpose(2, "B", true)));
+            Assert.Equal("False False", Inativo("C1", "A") + " " + Inativo("C1", "B"));
+
+            Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", true)));
+            Assert.Equal("False True", Inativo("C1", "A") + " " + Inativo("C1", "B"));
+            Assert.Equal("False False", Inativo("C2", "A") + " " + Inativo("C2", "B"));
+        }
     }
 }
