@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Sql;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 
 namespace Beltaro.LGPD.Service.Manager.Utils
@@ -133,7 +134,7 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                 // Every entry except "LocalSqlServer" is removed and the string is built again
                 // each time, so only the last build survives; with no such entry conString stays
                 // empty and an empty connection string is saved.
-                foreach (ConnectionStringSettings cs in configuration.ConnectionStrings.ConnectionStrings)
+                foreach (ConnectionStringSettings cs in configuration.ConnectionStrings.ConnectionStrings.Cast<ConnectionStringSettings>().ToList())
                 {
                     if (cs.Name != "LocalSqlServer")
                     {
