@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.ServiceProcess;
+using System.Windows.Forms;
 
 namespace Beltaro.LGPD.Service.Manager
 {
@@ -16,6 +17,12 @@ namespace Beltaro.LGPD.Service.Manager
             if (args.Contains("/service", StringComparer.OrdinalIgnoreCase))
             {
                 ServiceBase.Run(new ServiceBase[] { new BeltaroLgpdService() });
+            }
+            else
+            {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new FrmManager());
             }
         }
     }
