@@ -27,6 +27,7 @@ namespace Beltaro.LGPD.Service.Tests
         public static readonly string ManagerExe = Path.Combine(BinDir, "Beltaro.LGPD.Service.Manager.exe");
         public readonly int SqlPort, PlatformPort;
         public readonly string PackagesDir;
+        private readonly string _work;
         private readonly Process _sql, _platform;
 
         public StandIns()
@@ -34,7 +35,7 @@ namespace Beltaro.LGPD.Service.Tests
             var root = BinDir;
             while (!Directory.Exists(Path.Combine(root, "stubs")))
                 root = Path.GetDirectoryName(root);
-            var work = Path.Combine(Path.GetTempPath(), "lgpd-tests-" + Guid.NewGuid().ToString("N"));
+            var work = _work = Path.Combine(Path.GetTempPath(), "lgpd-tests-" + Guid.NewGuid().ToString("N"));
             PackagesDir = Path.Combine(work, "packages");
             SqlPort = FreePort();
             _sql = Start(Path.Combine(root, "stubs/sqlserver/tds_server.py"), $"--port {SqlPort} --data \"{work}/db\" --user sa --password {SqlPassword} --create \"lgpd={root}/004_BeltaroLGPDServiceRepository/sql/schema.sql\"", SqlPort);
@@ -114,7 +115,11 @@ namespace Beltaro.LGPD.Service.Tests
         {
             foreach (var process in new[] { _sql, _platform })
                 if (!process.HasExited)
+                {
                     process.Kill();
+                    process.WaitForExit();
+                }
+            Directory.Delete(_work, true);
         }
 
         private static int FreePort()

@@ -19,6 +19,7 @@ namespace Beltaro.LGPD.Service.Tests
         {
             _s = standIns;
             _s.Reset();
+            _app.CreateDirectory(_environment);
         }
 
         private void Process(params Customer[] clientes)
