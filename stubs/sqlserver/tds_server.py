@@ -15,11 +15,9 @@ import argparse
 import datetime
 import os
 import re
-import socket
 import socketserver
 import sqlite3
 import struct
-import threading
 import uuid
 
 PACKET_SIZE = 4096
@@ -286,7 +284,6 @@ class Server(socketserver.ThreadingTCPServer):
     def __init__(self, address, options):
         socketserver.ThreadingTCPServer.__init__(self, address, Session)
         self.options = options
-        self.lock = threading.Lock()
         os.makedirs(options.data, exist_ok=True)
         self.connect('master').close()
         for spec in options.create or []:
