@@ -137,18 +137,14 @@ def column_kind(values):
         return 'datetime'
     if isinstance(sample, uuid.UUID):
         return 'guid'
-    if isinstance(sample, float):
-        return 'float'
     if isinstance(sample, int):
         return 'bigint' if any(v is not None and not -2**31 <= v < 2**31 for v in values) else 'int'
-    if isinstance(sample, bytes):
-        return 'binary'
     return 'nvarchar'
 
 
 TYPE_INFO = {
     'int': b'\x26\x04', 'bigint': b'\x26\x08', 'bit': b'\x68\x01', 'datetime': b'\x6F\x08',
-    'guid': b'\x24\x10', 'float': b'\x6D\x08', 'binary': b'\xA5\xFF\xFF',
+    'guid': b'\x24\x10',
     'nvarchar': b'\xE7\xFF\xFF' + COLLATION,
 }
 
@@ -172,8 +168,6 @@ def plp(data):
 def encode_value(kind, value):
     if kind == 'nvarchar':
         return plp(None if value is None else str(value).encode('utf-16-le'))
-    if kind == 'binary':
-        return plp(value)
     if value is None:
         return b'\x00'
     if kind == 'int':
@@ -182,8 +176,6 @@ def encode_value(kind, value):
         return b'\x08' + struct.pack('<q', int(value))
     if kind == 'bit':
         return b'\x01' + bytes([1 if value else 0])
-    if kind == 'float':
-        return b'\x08' + struct.pack('<d', float(value))
     if kind == 'guid':
         return b'\x10' + value.bytes_le
     delta = value - EPOCH
@@ -232,9 +224,9 @@ class Reader:
 
 
 def read_type_value(r):
-    """Reads a parameter's TYPE_INFO and value, as SqlClient sends them."""
+    """Reads a parameter's TYPE_INFO and value: nvarchar, int, bit and datetime, as SqlClient sends them."""
     t = r.u8()
-    if t in (0x26, 0x68, 0x6D, 0x6F, 0x24, 0x6E):  # INTN BITN FLTN DATETIMN GUID MONEYN
+    if t in (0x26, 0x68, 0x6F):  # INTN BITN DATETIMN
         r.u8()
         size = r.u8()
         raw = r.take(size)
@@ -244,34 +236,18 @@ def read_type_value(r):
             return int.from_bytes(raw, 'little', signed=True)
         if t == 0x68:
             return 1 if raw[0] else 0
-        if t == 0x6D:
-            return struct.unpack('<d' if size == 8 else '<f', raw)[0]
-        if t == 0x24:
-            return str(uuid.UUID(bytes_le=raw))
-        if t == 0x6F:
-            if size == 4:
-                days, minutes = struct.unpack('<HH', raw)
-                value = EPOCH + datetime.timedelta(days=days, minutes=minutes)
-            else:
-                days, ticks = struct.unpack('<iI', raw)
-                value = EPOCH + datetime.timedelta(days=days, milliseconds=round(ticks * 10 / 3))
-            return value.strftime('%Y-%m-%d %H:%M:%S.%f')[:-3]
-        return int.from_bytes(raw, 'little', signed=True) / 10000.0
-    if t in (0x30, 0x34, 0x38, 0x7F, 0x32):  # fixed INT1 INT2 INT4 INT8 BIT
-        size = {0x30: 1, 0x34: 2, 0x38: 4, 0x7F: 8, 0x32: 1}[t]
-        return int.from_bytes(r.take(size), 'little', signed=t != 0x30)
-    if t in (0xE7, 0xA7, 0xEF, 0xAF, 0xA5, 0xAD):  # N/VARCHAR, N/CHAR, VARBINARY, BINARY
+        days, ticks = struct.unpack('<iI', raw)
+        value = EPOCH + datetime.timedelta(days=days, milliseconds=round(ticks * 10 / 3))
+        return value.strftime('%Y-%m-%d %H:%M:%S.%f')[:-3]
+    if t == 0xE7:  # NVARCHAR
         maxlen = r.unpack('<H')
-        if t not in (0xA5, 0xAD):
-            r.take(5)
+        r.take(5)
         if maxlen == 0xFFFF:
             raw = r.plp()
         else:
             size = r.unpack('<H')
             raw = None if size == 0xFFFF else r.take(size)
-        if raw is None or t in (0xA5, 0xAD):
-            return raw
-        return raw.decode('utf-16-le' if t in (0xE7, 0xEF) else 'cp1252')
+        return None if raw is None else raw.decode('utf-16-le')
     raise SqlError(8009, 'Tipo de parâmetro não suportado pelo stand-in: 0x%02X' % t)
 
 
