@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data.SqlClient;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -35,6 +36,16 @@ namespace Beltaro.LGPD.Service.DataAccess
                 // A missing "BeltaroLgpdService" entry makes this throw, which surfaces as the
                 // general error below.
                 connectionStringResult = configuration.ConnectionStrings.ConnectionStrings["BeltaroLgpdService"].ConnectionString;
+
+                // The manager saves the password encrypted; one that does not decrypt is used as
+                // it is written.
+                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionStringResult);
+                string password = ToInsecureString(DecryptString(builder.Password));
+                if (password != "")
+                {
+                    builder.Password = password;
+                    connectionStringResult = builder.ToString();
+                }
 
                 if (appSettings == null)
                     throw new Exception("Arquivo de configuração inválido");

@@ -50,11 +50,12 @@ namespace Beltaro.LGPD.Service.Tests
             settings = ConfigurationManager.OpenExeConfiguration(exe).AppSettings.Settings;
             foreach (var (key, plain) in new[] { ("serverDB", "127.0.0.1,1433"), ("databaseDB", "lgpd"), ("userDB", "sa"), ("pwdDB", "Senha#1") })
                 Assert.False(settings[key].Value == "" || settings[key].Value.Contains(plain), key + " não está cifrado");
+            Assert.DoesNotContain("Senha#1", File.ReadAllText(exe + ".config"));
             var loaded = new ManagerConfig();
             loaded.LoadParametersSetting(exe);
             Assert.Equal((false, "127.0.0.1,1433", "lgpd", "sa", "Senha#1"), (loaded._WindowsAuthentication, loaded._ServerDb, loaded._DatabaseName, loaded._UserDb, loaded._PwdUserDb));
             var connection = new SqlConnectionStringBuilder(new DataAccess.Util().LoadConnectionString(exe));
-            Assert.Equal(("127.0.0.1,1433", "lgpd", "sa", "Senha#1"), (connection.DataSource, connection.InitialCatalog, connection.UserID, connection.Password));
+            Assert.Equal(("127.0.0.1,1433", "lgpd", "sa", "Senha#1", false), (connection.DataSource, connection.InitialCatalog, connection.UserID, connection.Password, connection.PersistSecurityInfo));
         }
 
         [Fact]

@@ -152,7 +152,9 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                         else
                         {
                             builder.UserID = _UserDb;
-                            builder.Password = _PwdUserDb;
+                            // The password is saved encrypted, as pwdDB is, and
+                            // DataAccess.Util.LoadConnectionString decrypts it for the service.
+                            builder.Password = string.IsNullOrEmpty(_PwdUserDb) ? "" : DataAccess.Util.EncryptString(DataAccess.Util.ToSecureString(_PwdUserDb));
                         }
 
                         // ConnectTimeout is in seconds, so 6000 allows 100 minutes to connect.
@@ -162,9 +164,9 @@ namespace Beltaro.LGPD.Service.Manager.Utils
 
                         builder.MultipleActiveResultSets = true;
 
-                        // PersistSecurityInfo keeps the password readable from the connection
-                        // string after the connection opens.
-                        builder.PersistSecurityInfo = true;
+                        // Without PersistSecurityInfo the password leaves the connection string
+                        // once the connection opens.
+                        builder.PersistSecurityInfo = false;
 
                         conString = builder.ToString();
                     }
