@@ -66,59 +66,65 @@ namespace Beltaro.LGPD.Service.Manager.Utils
             // AppDomain.Unload afterwards.
             AppDomain domain = AppDomain.CreateDomain("DomainBeltaroOMS");
 
-            using (AssemblyInstaller ai = domain.CreateInstance(typeof(AssemblyInstaller).Assembly.FullName, typeof(AssemblyInstaller).FullName, false, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.CreateInstance | System.Reflection.BindingFlags.ExactBinding, null, new object[] { _servicePath, new string[] { } }, null, null).Unwrap() as AssemblyInstaller)
+            try
             {
-                ai.UseNewContext = true;
-                try
+                using (AssemblyInstaller ai = domain.CreateInstance(typeof(AssemblyInstaller).Assembly.FullName, typeof(AssemblyInstaller).FullName, false, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.CreateInstance | System.Reflection.BindingFlags.ExactBinding, null, new object[] { _servicePath, new string[] { } }, null, null).Unwrap() as AssemblyInstaller)
                 {
-                    if (doInstall && serviceController == null)
-                    {     
-                        // An existing event source is deleted before installing, so the installer
-                        // can register it again.
-                        if (EventLog.SourceExists("Beltaro.LGPD.Service"))
-                        {
-                            EventLog.DeleteEventSource("Beltaro.LGPD.Service", ".");
-                        }
+                    ai.UseNewContext = true;
+                    try
+                    {
+                        if (doInstall && serviceController == null)
+                        {     
+                            // An existing event source is deleted before installing, so the installer
+                            // can register it again.
+                            if (EventLog.SourceExists("Beltaro.LGPD.Service"))
+                            {
+                                EventLog.DeleteEventSource("Beltaro.LGPD.Service", ".");
+                            }
 
-                        ai.Install(null);
-                        ai.Commit(null);
+                            ai.Install(null);
+                            ai.Commit(null);
+                            try
+                            {
+                                // Failure to set recovery options is ignored; the service stays
+                                // installed without them.
+                                Util.SetRecoveryOptions(serviceName);
+                            }
+                            catch
+                            {
+                            }
+
+                        }
+                        else if (!doInstall && serviceController != null)
+                        {
+                            ai.Uninstall(null);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // Rollback errors are swallowed so the original exception is the one rethrown.
                         try
                         {
-                            // Failure to set recovery options is ignored; the service stays
-                            // installed without them.
-                            Util.SetRecoveryOptions(serviceName);
+                            ai.Rollback(null);
                         }
                         catch
                         {
                         }
-
+                        throw;
                     }
-                    else if (!doInstall && serviceController != null)
+                    finally
                     {
-                        ai.Uninstall(null);
-                    }
-                }
-                catch (Exception)
-                {
-                    // Rollback errors are swallowed so the original exception is the one rethrown.
-                    try
-                    {
-                        ai.Rollback(null);
-                    }
-                    catch
-                    {
-                    }
-                    throw;
-                }
-                finally
-                {
-                    if (serviceController != null)
-                    {
-                        serviceController.Dispose();
+                        if (serviceController != null)
+                        {
+                            serviceController.Dispose();
+                        }
                     }
                 }
             }
-            AppDomain.Unload(domain);
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         /// <summary>
@@ -224,6 +230,10 @@ namespace Beltaro.LGPD.Service.Manager.Utils
             {
                 throw ex;
             }
+            finally
+            {
+                service.Dispose();
+            }
         }
 
         public void StopService()
@@ -235,6 +245,7 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                     // Stop throws InvalidOperationException if the service cannot stop or is
                     // already stopped.
                     serviceController.Stop();
+                    serviceController.Refresh();
                     if (serviceController.Status == ServiceControllerStatus.StopPending)
                     {
                         while (serviceController.Status == ServiceControllerStatus.StopPending)
