@@ -32,10 +32,10 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
             request.Method = type;
             request.ContentType = contentType;
             request.Timeout = timeout;
-            request.Accept = "application / json";
+            request.Accept = "application/json";
             if (ignoreSSL)
             {
-                request.ServerCertificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+                request.ServerCertificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) => true;
             }
 
             if (headers != null)
@@ -46,7 +46,8 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
                 }
             }
 
-            if (data != null)
+            // A POST is sent through HttpClient below, so only the other methods write their body here.
+            if (data != null && !type.Equals("POST"))
             {
                 json = JsonConvert.SerializeObject(data);
                 buffer = Encoding.UTF8.GetBytes(json);
@@ -66,50 +67,79 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
             {
                 if (type.Equals("POST"))
                 {
-                    // The POST is sent through HttpClient: the request above is released, since its
-                    // response is never read and it would hold one of the host's connections.
-                    request.Abort();
-                    HttpClient httpClient = new HttpClient();
-                    json = data == null ? "" : JsonConvert.SerializeObject(data);
-                    HttpResponseMessage response = new HttpResponseMessage();
-
-                    if (token)
+                    HttpClientHandler handler = new HttpClientHandler();
+                    if (ignoreSSL)
                     {
-                        response = httpClient.PostAsync(uri, (HttpContent)data).Result;
-                    }
-                    else
-                    {
-                        response = httpClient.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+                        handler.ServerCertificateCustomValidationCallback = (message, certificate, chain, sslPolicyErrors) => true;
                     }
 
-                    if (!response.IsSuccessStatusCode)
+                    using (HttpClient httpClient = new HttpClient(handler) { Timeout = TimeSpan.FromMilliseconds(timeout) })
                     {
-                        var status = response.StatusCode.ToString();
-                        var str = await response.Content.ReadAsStringAsync();
-                        content = $"{status}-{str}";
-                        return content;
-                    }
+                        if (headers != null)
+                        {
+                            foreach (KeyValuePair<string, string> header in headers)
+                            {
+                                httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
+                            }
+                        }
 
-                    var resultCustom = await response.Content.ReadAsStringAsync();
-                    content = resultCustom;
-                    return content;
+                        json = data == null ? "" : JsonConvert.SerializeObject(data);
+                        HttpResponseMessage response = new HttpResponseMessage();
+
+                        if (token)
+                        {
+                            response = httpClient.PostAsync(uri, (HttpContent)data).Result;
+                        }
+                        else
+                        {
+                            response = httpClient.PostAsync(uri, new StringContent(json, Encoding.UTF8, contentType)).Result;
+                        }
+
+                        using (response)
+                        {
+                            if (!response.IsSuccessStatusCode)
+                            {
+                                var status = response.StatusCode.ToString();
+                                var str = await response.Content.ReadAsStringAsync();
+                                content = $"{status}-{str}";
+                                return content;
+                            }
+
+                            var resultCustom = await response.Content.ReadAsStringAsync();
+                            content = resultCustom;
+                            return content;
+                        }
+                    }
                 }
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    if (response.ContentLength > 0)
+                    // ContentLength is -1 when the body comes chunked.
+                    if (response.ContentLength != 0)
                     {
                         using (var reader = new StreamReader(response.GetResponseStream()))
                         {
-                            JObject json2 = JObject.Parse(reader.ReadToEnd());
+                            JToken json2 = JToken.Parse(reader.ReadToEnd());
                             content = json2.ToString();
                             return content;
                         }
                     }
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                // An error status is returned as the POST returns it, "status-body"; a failure with
+                // no answer from the server is thrown to the caller.
+                if (ex.Response == null)
+                {
+                    throw;
+                }
+
+                using (var response = (HttpWebResponse)ex.Response)
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    content = $"{response.StatusCode}-{reader.ReadToEnd()}";
+                }
             }
 
             return content;
