@@ -322,10 +322,10 @@ namespace Beltaro.LGPD.Service.ApplicationService
         public async void PostConfirmAnonymization(ReshopEnvironment environment, string token)
         {
             var lgpdSolicitacaoRepository = new LgpdSolicitacaoRepository();
-            var responseClients = lgpdSolicitacaoRepository.SelectClienteSolicitacaoReturn(environment.IdAmbiente);
 
             try
             {
+                var responseClients = lgpdSolicitacaoRepository.SelectClienteSolicitacaoReturn(environment.IdAmbiente);
                 var uri = environment.UrlBase + "/api/Integration/ConfirmAnonymization";
                 HttpClient httpClient = new HttpClient();
                 ConfirmAnonymizationPost confirmAnonymizationPost = new ConfirmAnonymizationPost();
@@ -357,9 +357,9 @@ namespace Beltaro.LGPD.Service.ApplicationService
 
         }
         /// <summary>
-        /// The failed and newCustom flags select which folder the packages came from and which
-        /// follow-up files get written. Each file is deleted after processing, and its leftovers
-        /// are written to new files.
+        /// The failed and newCustom flags select which folder the packages came from. Each file is
+        /// deleted after processing, and its leftovers are written to the Falhas and Novo Cadastro
+        /// files.
         /// </summary>
         public void ProcessSyncPackages(ReshopEnvironment environment, List<SyncPackageProcess> syncPackageProcesses, bool failed = false, bool newCustom = false)
         {
@@ -404,22 +404,22 @@ namespace Beltaro.LGPD.Service.ApplicationService
                         }
 
                     }
-                    // Only the plain pending run removes its file from Pendentes. Both other modes
-                    // remove from the Falhas path.
-                    string origem = !failed && !newCustom ? @"Pendentes/" : @"Falhas\";
+                    // Each run removes the file from the folder that it was read from.
+                    string origem = failed ? @"Falhas\" : newCustom ? @"Novo Cadastro\" : @"Pendentes/";
 
                     System.IO.File.Delete(_directory + origem + environment.IdAmbiente + "/" + item.nomeArquivo);
-                    // Failures are written to a new failure file only outside the failure run.
-                    if (!failed && _customerFail.Count > 0)
+                    // Failures are written to a failure file in every run, so a customer that fails
+                    // again is retried again.
+                    if (_customerFail.Count > 0)
                     {
                         SyncPackageProcess syncPackageProcessFail = new SyncPackageProcess();
                         syncPackageProcessFail.Clientes = _customerFail.ToArray();
                         syncPackageProcessFail.nomeArquivo = item.nomeArquivo;
                         SaveSyncPackageAfterProcess(syncPackageProcessFail, environment, true);
                     }
-                    // Unmatched customers are written to a new-registration file only outside the
-                    // new-registration run.
-                    if (!newCustom && clientsNewCustom.Count() > 0)
+                    // Unmatched customers are written to a new-registration file in every run, so
+                    // they wait there until their record exists.
+                    if (clientsNewCustom.Count() > 0)
                     {
                         syncPackageProcess.Clientes = clientsNewCustom.ToArray();
                         SaveSyncPackageAfterProcess(syncPackageProcess, environment);
@@ -433,8 +433,9 @@ namespace Beltaro.LGPD.Service.ApplicationService
 
         }
         /// <summary>
-        /// Writes under a prefixed name ("novoCadastro-" or "falha-") in the environment's folder.
-        /// Any previous file with that name is replaced.
+        /// Writes under a prefixed name ("novoCadastro-" or "falha-") in the environment's folder; a
+        /// name read from that folder already has the prefix and keeps it. Any previous file with
+        /// that name is replaced.
         /// </summary>
         public void SaveSyncPackageAfterProcess(SyncPackageProcess syncPackage, ReshopEnvironment environment, bool failed = false)
         {
@@ -443,16 +444,18 @@ namespace Beltaro.LGPD.Service.ApplicationService
                 if (!failed)
                 {
                     string directory = _directory + "Novo Cadastro\\" + environment.IdAmbiente.ToString();
-                    if (System.IO.File.Exists(directory + "\\" + "novoCadastro-" + syncPackage.nomeArquivo))
-                        System.IO.File.Delete(directory + "\\" + "novoCadastro-" + syncPackage.nomeArquivo);
-                    System.IO.File.AppendAllText(directory + "\\" + "novoCadastro-" + syncPackage.nomeArquivo, Newtonsoft.Json.JsonConvert.SerializeObject(syncPackage));
+                    string fileName = syncPackage.nomeArquivo.StartsWith("novoCadastro-") ? syncPackage.nomeArquivo : "novoCadastro-" + syncPackage.nomeArquivo;
+                    if (System.IO.File.Exists(directory + "\\" + fileName))
+                        System.IO.File.Delete(directory + "\\" + fileName);
+                    System.IO.File.AppendAllText(directory + "\\" + fileName, Newtonsoft.Json.JsonConvert.SerializeObject(syncPackage));
                 }
                 else
                 {
                     string directory = _directory + "Falhas\\" + environment.IdAmbiente.ToString();
-                    if (System.IO.File.Exists(directory + "\\" + "falha-" + syncPackage.nomeArquivo))
-                        System.IO.File.Delete(directory + "\\" + "falha-" + syncPackage.nomeArquivo);
-                    System.IO.File.AppendAllText(directory + "\\" + "falha-" + syncPackage.nomeArquivo, Newtonsoft.Json.JsonConvert.SerializeObject(syncPackage));
+                    string fileName = syncPackage.nomeArquivo.StartsWith("falha-") ? syncPackage.nomeArquivo : "falha-" + syncPackage.nomeArquivo;
+                    if (System.IO.File.Exists(directory + "\\" + fileName))
+                        System.IO.File.Delete(directory + "\\" + fileName);
+                    System.IO.File.AppendAllText(directory + "\\" + fileName, Newtonsoft.Json.JsonConvert.SerializeObject(syncPackage));
                 }
             }
             catch (Exception ex)

@@ -90,20 +90,42 @@ namespace Beltaro.LGPD.Service.Tests
         }
 
         [Fact]
+        public void A_failed_query_for_processed_requests_is_logged_and_the_run_goes_on()
+        {
+            _s.AddEnvironment(1);
+            _s.PublishPackage("31");
+
+            _s.WithBrokenTable("LGPD_MSG_RESULTADO", false, () =>
+            {
+                new App().Download();
+                _s.WaitForPackage("31");
+                StandIns.WaitFor(() => _s.Scalar("select count(*) from LGPD_LOG where COMPLEMENTO like 'PostConfirmAnonymization%'") == "1");
+            });
+        }
+
+        [Fact]
         public void A_customer_with_no_local_record_waits_in_Novo_Cadastro_until_it_exists()
         {
             _s.AddEnvironment(1);
-            _s.PublishPackage("40", StandIns.NewCustomer("555", "Ana"));
+            _s.PublishPackage("40", StandIns.NewCustomer("555", "Ana"), StandIns.NewCustomer("556", "Bia"));
             var app = new App();
             app.Download();
             var waiting = StandIns.WorkFile("Novo Cadastro", 1, "novoCadastro-package_40.json");
             StandIns.WaitFor(() => File.Exists(waiting) && !File.Exists(StandIns.WorkFile("Pendentes", 1, "package_40.json")));
 
             _s.AddCustomer("C5", "555");
+            _s.PublishPackage("41");
+            app.Download();
+            _s.WaitForPackage("41");
+
+            Assert.Equal("Ana", _s.Scalar("select CLIENTE_VAREJO from CLIENTES_VAREJO where CODIGO_CLIENTE = 'C5'"));
+            Assert.Equal(new[] { "556" }, Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(waiting))["Clientes"].Select(c => (string)c["Documento"]));
+
+            _s.AddCustomer("C6", "556");
             app.Download();
 
             StandIns.WaitFor(() => !File.Exists(waiting));
-            Assert.Equal("Ana", _s.Scalar("select CLIENTE_VAREJO from CLIENTES_VAREJO where CODIGO_CLIENTE = 'C5'"));
+            Assert.Equal("Bia", _s.Scalar("select CLIENTE_VAREJO from CLIENTES_VAREJO where CODIGO_CLIENTE = 'C6'"));
         }
 
         [Fact]
@@ -120,6 +142,12 @@ namespace Beltaro.LGPD.Service.Tests
             StandIns.WaitFor(() => File.Exists(failed));
             Assert.Equal("Maria", _s.Scalar("select CLIENTE_VAREJO from CLIENTES_VAREJO where CODIGO_CLIENTE = 'C6'"));
             Assert.Equal("1", _s.Scalar("select count(*) from LGPD_LOG where LX_COD_OCORRENCIA = 1012"));
+
+            _s.PublishPackage("51");
+            app.Download();
+            _s.WaitForPackage("51");
+            Assert.Equal("2", _s.Scalar("select count(*) from LGPD_LOG where LX_COD_OCORRENCIA = 1012"));
+            Assert.True(File.Exists(failed));
 
             File.WriteAllText(failed, File.ReadAllText(failed).Replace("\"Telefones\":null", "\"Telefones\":[]"));
             app.Download();

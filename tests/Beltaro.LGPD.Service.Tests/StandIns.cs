@@ -100,6 +100,31 @@ namespace Beltaro.LGPD.Service.Tests
 
         public static string WorkFile(string folder, int environment, string file) => Path.Combine(BinDir, folder, environment.ToString(), file);
 
+        /// <summary>Waits until a Download has delivered the package and processed it, so its run has ended.</summary>
+        public void WaitForPackage(string id, int environment = 1) =>
+            WaitFor(() => File.Exists(Path.Combine(PackagesDir, "entregues", id + ".json")) && !File.Exists(WorkFile("Pendentes", environment, $"package_{id}.json")));
+
+        /// <summary>
+        /// Runs the action with the table renamed away, and with a view in its place when readable, so
+        /// that reading it still works and writing it fails, as a database error would.
+        /// </summary>
+        public void WithBrokenTable(string table, bool readable, Action action)
+        {
+            Sql($"alter table {table} rename to {table}_FORA");
+            if (readable)
+                Sql($"create view {table} as select * from {table}_FORA");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                if (readable)
+                    Sql($"drop view {table}");
+                Sql($"alter table {table}_FORA rename to {table}");
+            }
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds = 30)
         {
             var end = DateTime.Now.AddSeconds(seconds);
