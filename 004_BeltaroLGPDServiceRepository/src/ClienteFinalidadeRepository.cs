@@ -29,7 +29,9 @@ namespace Beltaro.LGPD.Service.Repository
                 cliFin.IdFinalidade = int.Parse(row["ID_FINALIDADE"].ToString());
                 cliFin.TermoVinculado = bool.Parse(row["TERMO_VINCULADO"].ToString());
                 cliFin.TermoVisualizado = bool.Parse(row["TERMO_VISUALIZADO"].ToString());
-                cliFin.DataHora = DateTime.Parse(row["DATA_HORA"].ToString());
+                // A consent saved without a date has DATA_HORA NULL and keeps the default DataHora.
+                if (row["DATA_HORA"] != DBNull.Value)
+                    cliFin.DataHora = DateTime.Parse(row["DATA_HORA"].ToString());
                 listFinalidade.Add(cliFin);
             }
             return listFinalidade;
@@ -45,8 +47,8 @@ namespace Beltaro.LGPD.Service.Repository
 
             string sqlCliVarFin =
                 $"insert into CLIENTE_VAR_FINALIDADE(CODIGO_CLIENTE, ID_FINALIDADE, CONSENTIDO, DATA_PARA_TRANSFERENCIA, TERMO_VINCULADO, TERMO_VISUALIZADO, DATA_HORA) " +
-                $"values ('{EscapeSql(clientesVarejo.CODIGO_CLIENTE)}','{id}','{consentido}',getdate(),'{termoVinculado}','{termoVisualizado}','{dataHora}') ";
-            sqlUtil.ExecuteNonQueryCmd(sqlCliVarFin);
+                $"values ('{EscapeSql(clientesVarejo.CODIGO_CLIENTE)}','{id}','{consentido}',getdate(),'{termoVinculado}','{termoVisualizado}',@DATA_HORA) ";
+            sqlUtil.ExecuteNonQueryCmd(sqlCliVarFin, new SqlParameter("@DATA_HORA", (object)dataHora ?? DBNull.Value));
             return true;
         }
         public void UpdateClienteFinalidade(Finalidade finalidade, ClientesVarejo clientesVarejo, int id)
@@ -58,8 +60,9 @@ namespace Beltaro.LGPD.Service.Repository
             DateTime? dataHora = finalidade.DataHora;
             sqlUtil.ExecuteNonQueryCmd($" update cliente_var_finalidade set consentido = {consentido}, "
                                         + "data_para_transferencia = getdate(), "
-                                        + $" TERMO_VINCULADO = {termoVinculado}, TERMO_VISUALIZADO = {termoVisualizado} ,DATA_HORA = '{dataHora}' "
-                                        + $" where codigo_cliente = '{EscapeSql(clientesVarejo.CODIGO_CLIENTE)}' AND id_finalidade = {id}");
+                                        + $" TERMO_VINCULADO = {termoVinculado}, TERMO_VISUALIZADO = {termoVisualizado} ,DATA_HORA = @DATA_HORA "
+                                        + $" where codigo_cliente = '{EscapeSql(clientesVarejo.CODIGO_CLIENTE)}' AND id_finalidade = {id}",
+                                        new SqlParameter("@DATA_HORA", (object)dataHora ?? DBNull.Value));
         }
         public bool InativaClienteFinalidade(Finalidade finalidade, ClientesVarejo clientesVarejo, int id)
         {

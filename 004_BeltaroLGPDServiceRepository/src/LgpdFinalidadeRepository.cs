@@ -61,6 +61,8 @@ namespace Beltaro.LGPD.Service.Repository
             catch (Exception e)
             {
                 new LogCustomRepository(1009, e.Message, "InsertLgpdFinalidade - " + e.InnerException, "0");
+                // Thrown on, so the caller does not keep an id for a row that was not written.
+                throw;
             }
             return id;
         }

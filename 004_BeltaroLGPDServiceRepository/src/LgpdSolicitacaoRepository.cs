@@ -25,6 +25,8 @@ namespace Beltaro.LGPD.Service.Repository
             {
 
                 new LogCustomRepository(1007, e.Message, "InsertClienteSolicitacao - " + e.InnerException, "0");
+                // Thrown on, so the caller keeps the customer for a later run.
+                throw;
             }
             return true;
         }
@@ -79,6 +81,8 @@ namespace Beltaro.LGPD.Service.Repository
             }
             catch (Exception ex)
             {
+                new LogCustomRepository(1005, ex.Message, "UpdateClienteSolicitacaoReturn - " + ex.InnerException, "0");
+                return false;
             }
 
             return true;

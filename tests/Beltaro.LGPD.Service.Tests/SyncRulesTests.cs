@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using Beltaro.LGPD.Service.ApplicationService;
 using Beltaro.LGPD.Service.Model;
 using Beltaro.LGPD.Service.Model.Model.Process;
@@ -66,13 +69,41 @@ namespace Beltaro.LGPD.Service.Tests
         public void A_new_consent_is_inserted_and_a_changed_one_updated()
         {
             _s.AddCustomer("C1", "111");
-            Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", true)));
+            var semData = new { Id = 3, Codigo = "C", Descricao = "Sem data", Permitido = true, TermoVinculado = true, TermoVisualizado = false };
+            var cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", true), semData));
 
-            Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", false), StandIns.Purpose(2, "B", true)));
+                Process(StandIns.NewCustomer("111", "Maria", StandIns.Purpose(1, "A", false), StandIns.Purpose(2, "B", true), semData));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
+            string Consentimento(string codigo, string coluna) => _s.Scalar($"select C.{coluna} from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where F.CODIGO = '{codigo}'");
 
-            Assert.Equal("False", _s.Scalar("select CONSENTIDO from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where F.CODIGO = 'A'"));
-            Assert.Equal("True", _s.Scalar("select CONSENTIDO from CLIENTE_VAR_FINALIDADE C join LGPD_FINALIDADE F on C.ID_FINALIDADE = F.ID_FINALIDADE where F.CODIGO = 'B'"));
-            Assert.Equal("05/01/2024 10:00:00", System.DateTime.Parse(_s.Scalar("select DATA_HORA from CLIENTE_VAR_FINALIDADE where CODIGO_CLIENTE = 'C1' and CONSENTIDO = 1")).ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal("False True", Consentimento("A", "CONSENTIDO") + " " + Consentimento("B", "CONSENTIDO"));
+            Assert.Equal("05/01/2024 10:00:00", DateTime.Parse(Consentimento("B", "DATA_HORA")).ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
+            Assert.Equal("", Consentimento("C", "DATA_HORA"));
+        }
+
+        [Fact]
+        public void A_request_or_purpose_that_cannot_be_written_leaves_the_customer_in_Falhas()
+        {
+            _s.AddCustomer("C1", "111");
+            var excluido = StandIns.NewCustomer("111");
+            excluido.Excluido = true;
+            string Falha() => File.ReadAllText(StandIns.WorkFile("Falhas", 1, "falha-regras.json"));
+
+            _s.WithBrokenTable("LGPD_SOLICITACAO", true, () => Process(excluido));
+            Assert.Contains("\"Documento\":\"111\"", Falha());
+
+            _s.AddCustomer("C2", "222");
+            _s.WithBrokenTable("LGPD_FINALIDADE", true, () => Process(StandIns.NewCustomer("222", "Maria", StandIns.Purpose(1, "A", true))));
+            Assert.Contains("\"Documento\":\"222\"", Falha());
+            Assert.Equal("0", _s.Scalar("select count(*) from CLIENTE_VAR_FINALIDADE"));
         }
         [Fact]
         public void Consents_left_out_of_a_package_are_inactivated_for_that_customer_only()
