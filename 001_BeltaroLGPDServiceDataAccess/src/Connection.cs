@@ -41,8 +41,7 @@ namespace Beltaro.LGPD.Service.DataAccess
         #region Methods
 
         /// <summary>
-        /// Open failures are swallowed, so callers get the connection back still Closed and only
-        /// fail on first use.
+        /// Open failures are thrown to the caller with their own error.
         /// </summary>
         public SqlConnection Open()
         {
@@ -55,6 +54,7 @@ namespace Beltaro.LGPD.Service.DataAccess
             }
             catch (Exception)
             {
+                throw;
             }
 
             return this.con;

@@ -10,7 +10,8 @@ namespace Beltaro.LGPD.Service.DataAccess
     {
         /// <summary>
         /// Lists non-system databases into the combo box; on success the returned connection is
-        /// still open and the caller must close it, and on failure it is returned unopened.
+        /// still open and the caller must close it; when it cannot open it is returned unopened, and
+        /// when the listing fails it is closed and the error thrown.
         /// </summary>
         public Tuple<bool, SqlConnection> EnumDatabases(ComboBox databaseCombo, ConexaoBancoModel dadoConexaoModel)
         {
@@ -47,38 +48,47 @@ namespace Beltaro.LGPD.Service.DataAccess
             databaseCombo.Items.Clear();
 
 
-            using (var cmd = conn.CreateCommand())
+            try
             {
-                cmd.CommandType = CommandType.StoredProcedure;
-                // This procedure returns the databases the login can access; names can come back
-                // padded, hence the TrimEnd below.
-                cmd.CommandText = "master.dbo.sp_MShasdbaccess";
-
-                using (SqlDataReader dr = cmd.ExecuteReader())
+                using (var cmd = conn.CreateCommand())
                 {
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    // This procedure returns the databases the login can access; names can come back
+                    // padded, hence the TrimEnd below.
+                    cmd.CommandText = "master.dbo.sp_MShasdbaccess";
 
-                    while (dr.Read())
+                    using (SqlDataReader dr = cmd.ExecuteReader())
                     {
-                                var databaseName = dr.GetString(0).TrimEnd();
-                                switch (databaseName)
-                                {
-                                    // System and sample databases are left out of the list.
-                                    case "master":
-                                    case "tempdb":
-                                    case "model":
-                                    case "msdb":
-                                    case "pubs":
-                                    break;
 
-                                default:
-                                databaseCombo.Items.Add((object)databaseName);
-                                break;
-                                }
+                        while (dr.Read())
+                        {
+                                    var databaseName = dr.GetString(0).TrimEnd();
+                                    switch (databaseName)
+                                    {
+                                        // System and sample databases are left out of the list.
+                                        case "master":
+                                        case "tempdb":
+                                        case "model":
+                                        case "msdb":
+                                        case "pubs":
+                                        break;
+
+                                    default:
+                                    databaseCombo.Items.Add((object)databaseName);
+                                    break;
+                                    }
+
+                        }
 
                     }
 
                 }
-
+            }
+            catch
+            {
+                // No connection reaches the caller when the listing fails, so it is closed here.
+                conn.Close();
+                throw;
             }
 
             return new Tuple<bool, SqlConnection>(true, conn); 
