@@ -78,6 +78,8 @@ namespace Beltaro.LGPD.Service.Repository
             }
             catch (Exception ex)
             {
+                // Thrown on, so the caller logs it and keeps the customer for a later run.
+                throw;
             }
             return retorno;
         }

@@ -90,19 +90,22 @@ namespace Beltaro.LGPD.Service.Tests
         }
 
         [Fact]
-        public void A_request_or_purpose_that_cannot_be_written_leaves_the_customer_in_Falhas()
+        public void A_customer_request_or_purpose_that_cannot_be_written_leaves_the_customer_in_Falhas()
         {
-            _s.AddCustomer("C1", "111");
-            var excluido = StandIns.NewCustomer("111");
+            foreach (var (codigo, cpf) in new[] { ("C1", "111"), ("C2", "222"), ("C3", "333") })
+                _s.AddCustomer(codigo, cpf);
+            var excluido = StandIns.NewCustomer("222");
             excluido.Excluido = true;
             string Falha() => File.ReadAllText(StandIns.WorkFile("Falhas", 1, "falha-regras.json"));
 
-            _s.WithBrokenTable("LGPD_SOLICITACAO", true, () => Process(excluido));
+            _s.WithBrokenTable("CLIENTES_VAREJO", true, () => Process(StandIns.NewCustomer("111", "Outro nome")));
             Assert.Contains("\"Documento\":\"111\"", Falha());
 
-            _s.AddCustomer("C2", "222");
-            _s.WithBrokenTable("LGPD_FINALIDADE", true, () => Process(StandIns.NewCustomer("222", "Maria", StandIns.Purpose(1, "A", true))));
+            _s.WithBrokenTable("LGPD_SOLICITACAO", true, () => Process(excluido));
             Assert.Contains("\"Documento\":\"222\"", Falha());
+
+            _s.WithBrokenTable("LGPD_FINALIDADE", true, () => Process(StandIns.NewCustomer("333", "Maria", StandIns.Purpose(1, "A", true))));
+            Assert.Contains("\"Documento\":\"333\"", Falha());
             Assert.Equal("0", _s.Scalar("select count(*) from CLIENTE_VAR_FINALIDADE"));
         }
         [Fact]
