@@ -67,7 +67,7 @@ namespace Beltaro.LGPD.Service.Tests
             {
                 _s.PublishPackage(id, excluido);
                 app.Download();
-                StandIns.WaitFor(() => File.Exists(Path.Combine(_s.PackagesDir, "entregues", id + ".json")) && !File.Exists(StandIns.WorkFile("Pendentes", 1, $"package_{id}.json")));
+                _s.WaitForPackage(id);
             }
 
             Assert.Equal("E", _s.Scalar("select TIPO_SOLICITACAO from LGPD_SOLICITACAO where DOCUMENTO = '333' and ID_AMBIENTE = 1"));
