@@ -9,7 +9,7 @@ ISNULL). No TLS, no transactions, no MARS.
 
 Usage:
   python3 tds_server.py --port 14330 --data DIR --user sa --password SECRET \
-      [--create lgpd=../../004_BeltaroLGPDServiceRepository/sql/schema.sql]
+      [--create lgpd=../../Beltaro.LGPD.Service.Repository/sql/schema.sql]
 """
 import argparse
 import datetime

@@ -38,7 +38,7 @@ namespace Beltaro.LGPD.Service.Tests
             var work = _work = Path.Combine(Path.GetTempPath(), "lgpd-tests-" + Guid.NewGuid().ToString("N"));
             PackagesDir = Path.Combine(work, "packages");
             SqlPort = FreePort();
-            _sql = Start(Path.Combine(root, "stubs/sqlserver/tds_server.py"), $"--port {SqlPort} --data \"{work}/db\" --user sa --password {SqlPassword} --create \"lgpd={root}/004_BeltaroLGPDServiceRepository/sql/schema.sql\"", SqlPort);
+            _sql = Start(Path.Combine(root, "stubs/sqlserver/tds_server.py"), $"--port {SqlPort} --data \"{work}/db\" --user sa --password {SqlPassword} --create \"lgpd={root}/Beltaro.LGPD.Service.Repository/sql/schema.sql\"", SqlPort);
             PlatformPort = FreePort();
             _platform = Start(Path.Combine(root, "stubs/platform/platform_server.py"), $"--port {PlatformPort} --user {PlatformUser} --password {PlatformPassword} --client-id {ClientId} --packages \"{PackagesDir}\"", PlatformPort);
 
