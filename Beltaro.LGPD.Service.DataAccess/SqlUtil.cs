@@ -74,7 +74,7 @@ namespace Beltaro.LGPD.Service.DataAccess
                                         break;
 
                                     default:
-                                    databaseCombo.Items.Add((object)databaseName);
+                                    databaseCombo.Items.Add(databaseName);
                                     break;
                                     }
 
@@ -105,7 +105,6 @@ namespace Beltaro.LGPD.Service.DataAccess
 
             SqlCommand cmd = new SqlCommand();
             Connection con = new Connection();
-            DataTable dt = new DataTable();
 
             try
             {
@@ -140,7 +139,6 @@ namespace Beltaro.LGPD.Service.DataAccess
         public DataTable ExecuteQueryCmd(string cmdSql)
         {
 
-            SqlCommand cmd = new SqlCommand();
             Connection con = new Connection();
             DataTable dt = new DataTable();
 

@@ -31,7 +31,7 @@ namespace Beltaro.LGPD.Service.DataAccess
             {
                 System.Configuration.Configuration configuration = ConfigurationManager.OpenExeConfiguration(pathServico);
 
-                AppSettingsSection appSettings = ((AppSettingsSection)configuration.AppSettings);
+                AppSettingsSection appSettings = configuration.AppSettings;
 
                 // A missing "BeltaroLgpdService" entry makes this throw, which surfaces as the
                 // general error below.
