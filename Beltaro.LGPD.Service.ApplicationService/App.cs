@@ -305,8 +305,8 @@ namespace Beltaro.LGPD.Service.ApplicationService
                 var uri = environment.UrlBase + "/api/integration/EndSyncPackage";
                 HttpClient httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                var endSyncPacgedPost = new EndSyncPackgePost() { ClientId = environment.ClientId };
-                var json = Newtonsoft.Json.JsonConvert.SerializeObject(endSyncPacgedPost);
+                var endSyncPackagePost = new EndSyncPackgePost() { ClientId = environment.ClientId };
+                var json = Newtonsoft.Json.JsonConvert.SerializeObject(endSyncPackagePost);
                 await httpClient.PostAsync(uri, new StringContent(json, Encoding.UTF8, "application/json"));
             }
             catch (Exception ex)
@@ -515,7 +515,7 @@ namespace Beltaro.LGPD.Service.ApplicationService
                 // failed takes precedence over newCustomer, and with neither flag set the
                 // Pendentes folder is read.
                 string path = failed ? @"Falhas\" : newCustomer ? @"Novo Cadastro\" : @"Pendentes\";
-                var files = System.IO.Directory.GetFiles(@_directory + path + environment.IdAmbiente.ToString(), "*.json", System.IO.SearchOption.TopDirectoryOnly);
+                var files = System.IO.Directory.GetFiles(_directory + path + environment.IdAmbiente.ToString(), "*.json", System.IO.SearchOption.TopDirectoryOnly);
                 for (int i = 0; i < files.Length; i++)
                 {
                     using (System.IO.StreamReader stream = new System.IO.StreamReader(files[i]))

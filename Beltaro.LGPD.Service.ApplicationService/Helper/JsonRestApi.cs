@@ -84,7 +84,7 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
                         }
 
                         json = data == null ? "" : JsonConvert.SerializeObject(data);
-                        HttpResponseMessage response = new HttpResponseMessage();
+                        HttpResponseMessage response;
 
                         if (token)
                         {
@@ -105,9 +105,7 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
                                 return content;
                             }
 
-                            var resultCustom = await response.Content.ReadAsStringAsync();
-                            content = resultCustom;
-                            return content;
+                            return await response.Content.ReadAsStringAsync();
                         }
                     }
                 }
@@ -119,9 +117,7 @@ namespace Beltaro.LGPD.Service.ApplicationService.Helper
                     {
                         using (var reader = new StreamReader(response.GetResponseStream()))
                         {
-                            JToken json2 = JToken.Parse(reader.ReadToEnd());
-                            content = json2.ToString();
-                            return content;
+                            return JToken.Parse(reader.ReadToEnd()).ToString();
                         }
                     }
                 }
