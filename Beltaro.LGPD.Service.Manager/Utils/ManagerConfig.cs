@@ -49,41 +49,41 @@ namespace Beltaro.LGPD.Service.Manager.Utils
             {
                 //Atualiza settings
                 Configuration configuration = ConfigurationManager.OpenExeConfiguration(pathServico);
-                AppSettingsSection ThisAppStart = configuration.AppSettings;
+                AppSettingsSection appSettings = configuration.AppSettings;
 
-                if (ThisAppStart == null)
+                if (appSettings == null)
                 {
                     throw new Exception("Arquivo de configuração inválido");
                 }
 
                 // The indexer returns null for a key that is absent, so each of these keys must
                 // already exist in the file or this throws and is rethrown as the general error.
-                ThisAppStart.Settings["directoryService"].Value = pathServico;
-                ThisAppStart.Settings["serviceAccount"].Value = _ServiceAccount;
-                ThisAppStart.Settings["windowsAuthentication"].Value = this._WindowsAuthentication == true ? "1" : "0";
+                appSettings.Settings["directoryService"].Value = pathServico;
+                appSettings.Settings["serviceAccount"].Value = _ServiceAccount;
+                appSettings.Settings["windowsAuthentication"].Value = this._WindowsAuthentication ? "1" : "0";
                 // Server and database names are encrypted with machine scope, so the file can only
                 // be read back by a process on this same machine.
-                ThisAppStart.Settings["serverDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_ServerDb));
-                ThisAppStart.Settings["databaseDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_DatabaseName));
+                appSettings.Settings["serverDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_ServerDb));
+                appSettings.Settings["databaseDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_DatabaseName));
 
                 // An empty user or password is stored as an empty string rather than encrypted,
                 // which LoadParametersSetting reads back as empty without decrypting.
                 if (string.IsNullOrEmpty(_UserDb))
                 {
-                    ThisAppStart.Settings["userDB"].Value = "";
+                    appSettings.Settings["userDB"].Value = "";
                 }
                 else
                 {
-                    ThisAppStart.Settings["userDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_UserDb));
+                    appSettings.Settings["userDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_UserDb));
                 }
 
                 if (string.IsNullOrEmpty(_PwdUserDb))
                 {
-                    ThisAppStart.Settings["pwdDB"].Value = "";
+                    appSettings.Settings["pwdDB"].Value = "";
                 }
                 else
                 {
-                    ThisAppStart.Settings["pwdDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_PwdUserDb));
+                    appSettings.Settings["pwdDB"].Value = ProtectedPassword.EncryptString(ProtectedPassword.ToSecureString(_PwdUserDb));
                 }
 
                 // Full mode writes every property of the file, including ones holding their
@@ -126,7 +126,6 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                     configuration = ConfigurationManager.OpenExeConfiguration(pathServico);
                 }
 
-                ConnectionStringsSection section = configuration.ConnectionStrings;
                 ConnectionStringsSection connectionSection = configuration.ConnectionStrings;
 
                 string conString = string.Empty;
@@ -138,14 +137,14 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                 {
                     if (cs.Name != "LocalSqlServer")
                     {
-                        section.ConnectionStrings.Remove(cs.Name.ToString());
+                        connectionSection.ConnectionStrings.Remove(cs.Name);
 
                         SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
 
                         builder.DataSource = _ServerDb;
                         builder.InitialCatalog = _DatabaseName;
 
-                        if (_WindowsAuthentication == true)
+                        if (_WindowsAuthentication)
                         {
                             builder.IntegratedSecurity = true;
                         }
@@ -195,39 +194,39 @@ namespace Beltaro.LGPD.Service.Manager.Utils
         {
             try
             {
-                Configuration configurationThisAppStart = ConfigurationManager.OpenExeConfiguration(pathServico);
-                AppSettingsSection ThisAppStart = configurationThisAppStart.AppSettings;
+                Configuration configuration = ConfigurationManager.OpenExeConfiguration(pathServico);
+                AppSettingsSection appSettings = configuration.AppSettings;
 
-                if (ThisAppStart == null)
+                if (appSettings == null)
                 {
                     throw new Exception("Arquivo de configuração inválido");
                 }
 
                 // Any value other than "1", including a missing value, means SQL Server
                 // authentication.
-                _WindowsAuthentication = ThisAppStart.Settings["windowsAuthentication"].Value == "1" ? true : false;
+                _WindowsAuthentication = appSettings.Settings["windowsAuthentication"].Value == "1";
 
                 // DecryptString returns an empty SecureString when decryption fails, so a file
                 // protected on another machine gives empty values instead of an error.
-                _ServerDb = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(ThisAppStart.Settings["serverDB"].Value));
-                _DatabaseName = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(ThisAppStart.Settings["databaseDB"].Value));
+                _ServerDb = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(appSettings.Settings["serverDB"].Value));
+                _DatabaseName = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(appSettings.Settings["databaseDB"].Value));
 
-                if (string.IsNullOrEmpty(ThisAppStart.Settings["userDB"].Value))
+                if (string.IsNullOrEmpty(appSettings.Settings["userDB"].Value))
                 {
                     _UserDb = "";
                 }
                 else
                 {
-                    _UserDb = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(ThisAppStart.Settings["userDB"].Value));
+                    _UserDb = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(appSettings.Settings["userDB"].Value));
                 }
 
-                if (string.IsNullOrEmpty(ThisAppStart.Settings["pwdDB"].Value ))
+                if (string.IsNullOrEmpty(appSettings.Settings["pwdDB"].Value ))
                 {
                     _PwdUserDb = "";
                 }
                 else
                 {
-                    _PwdUserDb = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(ThisAppStart.Settings["pwdDB"].Value));
+                    _PwdUserDb = ProtectedPassword.ToInsecureString(ProtectedPassword.DecryptString(appSettings.Settings["pwdDB"].Value));
                 }
 
             }
@@ -256,7 +255,7 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                 // network and may be incomplete.
                 DataTable servers = SqlDataSourceEnumerator.Instance.GetDataSources();
 
-                foreach (DataRow csdr in servers.Rows)
+                foreach (DataRow row in servers.Rows)
                 {
                     // Relies on ServerName coming before InstanceName in the column order; the
                     // break stops once the instance is read.
@@ -264,11 +263,11 @@ namespace Beltaro.LGPD.Service.Manager.Utils
                     {
                         if (dCol.ColumnName == "ServerName")
                         {
-                            Server = (string)csdr[dCol];
+                            Server = (string)row[dCol];
                         }
                         if (dCol.ColumnName == "InstanceName")
                         {
-                            instanceName = (string)csdr[dCol].ToString();
+                            instanceName = row[dCol].ToString();
                             // Gives "SERVER" for a default instance and "SERVER\INSTANCE" for a
                             // named one.
                             ListServers.Add(string.Format("{0}{1}", Server, (instanceName == "" ? "" : string.Format("\\{0}", instanceName))));

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Data.Sql;
 using System.Threading;
 using Beltaro.LGPD.Service.Model;
-using Beltaro.LGPD.Service.Manager.Utils;
 using System.Linq;
 using System.ServiceProcess;
 
@@ -34,7 +33,7 @@ namespace Beltaro.LGPD.Service.Manager.Utils
         {
             // Values match ServiceStatus: 0 not installed, 1 installed but not running, including
             // pending states, 2 running.
-            int serviceStatus = 0;
+            int serviceStatus = (int)ServiceStatus._ServiceNotInstalled;
             ServiceController[] services = ServiceController.GetServices(".");
             ServiceController serviceController = services.FirstOrDefault(s => s.ServiceName == serviceName);
 
@@ -42,11 +41,11 @@ namespace Beltaro.LGPD.Service.Manager.Utils
             {
                 if (serviceController.Status != ServiceControllerStatus.Running)
                 {
-                    serviceStatus = 1;
+                    serviceStatus = (int)ServiceStatus._ServiceStopped;
                 }
                 else if (serviceController.Status == ServiceControllerStatus.Running)
                 {
-                    serviceStatus = 2;
+                    serviceStatus = (int)ServiceStatus._ServiceRunning;
                 }
             }
 
