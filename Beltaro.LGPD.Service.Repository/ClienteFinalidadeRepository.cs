@@ -13,13 +13,13 @@ namespace Beltaro.LGPD.Service.Repository
         {
             var listFinalidade = new List<ClienteFinalidade>();
             SqlUtil sqlUtil = new SqlUtil();
-            DataTable cliente = sqlUtil.ExecuteQueryCmd($" SELECT CODIGO_CLIENTE, CONSENTIDO, CLIENTE.ID_FINALIDADE, FINALIDADE.CODIGO, FINALIDADE.ID_AMBIENTE, "
+            DataTable finalidades = sqlUtil.ExecuteQueryCmd($" SELECT CODIGO_CLIENTE, CONSENTIDO, CLIENTE.ID_FINALIDADE, FINALIDADE.CODIGO, FINALIDADE.ID_AMBIENTE, "
                                                        + " CLIENTE.TERMO_VINCULADO, CLIENTE.TERMO_VISUALIZADO, CLIENTE.DATA_HORA "
                                                        + " FROM CLIENTE_VAR_FINALIDADE CLIENTE JOIN LGPD_FINALIDADE FINALIDADE "
                                                        + " ON CLIENTE.ID_FINALIDADE = FINALIDADE.ID_FINALIDADE "
                                                        + $" WHERE CLIENTE.CODIGO_CLIENTE = '{EscapeSql(codigoCliente)}'");
 
-            foreach (DataRow row in cliente.Rows)
+            foreach (DataRow row in finalidades.Rows)
             {
                 ClienteFinalidade cliFin = new ClienteFinalidade();
                 cliFin.CodigoCliente = row["CODIGO_CLIENTE"].ToString();

@@ -46,9 +46,9 @@ namespace Beltaro.LGPD.Service.Repository
 
                 DataTable finId = sqlUtil.ExecuteQueryCmd("select ISNULL(MAX(ID_FINALIDADE),0) as ID_FINALIDADE from LGPD_FINALIDADE ");
 
-                foreach (DataRow row2 in finId.Rows)
+                foreach (DataRow row in finId.Rows)
                 {
-                    id = int.Parse(row2["ID_FINALIDADE"].ToString()) + 1;
+                    id = int.Parse(row["ID_FINALIDADE"].ToString()) + 1;
                 }
 
                 string sqlInsertFinalidade =

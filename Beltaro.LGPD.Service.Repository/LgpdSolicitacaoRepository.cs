@@ -14,12 +14,12 @@ namespace Beltaro.LGPD.Service.Repository
             {
                 SqlUtil sqlUtil = new SqlUtil();
 
-                string sqlInsertSolicicao =
+                string sqlInsertSolicitacao =
                     $"insert into LGPD_SOLICITACAO(TIPO_SOLICITACAO, DOCUMENTO, SISTEMA_SOLICITANTE, ID_AMBIENTE,ID_LGPD_ORIGEM_SOLICITACAO, ID_LGPD_TIPO_DOCUMENTO, " +
                     $"ID_LGPD_STATUS_PROCESSAMENTO, ID_LGPD_STATUS_SOLICITACAO, DATA_SOLICITACAO, DATA_PROCESSAMENTO, DATA_FINALIZACAO_REQUERENTE) " +
                     $"values ('{EscapeSql(acao)}', '{EscapeSql(cliente.Documento)}', 'RESHOP', '{idAmbiente}','1', '1', '1', '1', GETDATE(), NULL, NULL)";
 
-                sqlUtil.ExecuteNonQueryCmd(sqlInsertSolicicao);
+                sqlUtil.ExecuteNonQueryCmd(sqlInsertSolicitacao);
             }
             catch (Exception e)
             {

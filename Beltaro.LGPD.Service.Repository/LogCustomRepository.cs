@@ -14,8 +14,8 @@ namespace Beltaro.LGPD.Service.Repository
 
         public LogCustomRepository(int lxCodOcorrencia, string descricao, string complemento, string codigoFilial = "0")
         {
-            var versionaDtf = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            descricao = "Versão: " + versionaDtf.FileVersion + " - " + descricao;
+            var versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+            descricao = "Versão: " + versionInfo.FileVersion + " - " + descricao;
            
             SqlUtil sqlUtil = new SqlUtil();
             try
@@ -37,11 +37,11 @@ namespace Beltaro.LGPD.Service.Repository
         {
             try
             {
-                var assembly = Assembly.GetExecutingAssembly().Location.Replace("Beltaro.LGPD.Service.Repository.dll", "");
+                var directory = Assembly.GetExecutingAssembly().Location.Replace("Beltaro.LGPD.Service.Repository.dll", "");
                 var dateFormat = $"{DateTime.Now:dd-MM-yyy}";
-                var path = assembly + "BeltaroLGPDService - " + dateFormat + ".txt";
-                var milisecond = $"{DateTime.Now:dd/MM/yyy HH:mm:ss.fff}, {DateTime.Now.Millisecond}";
-                File.AppendAllText(path, milisecond + "  -->  " + log + "\r\n\r\n");
+                var path = directory + "BeltaroLGPDService - " + dateFormat + ".txt";
+                var timestamp = $"{DateTime.Now:dd/MM/yyy HH:mm:ss.fff}, {DateTime.Now.Millisecond}";
+                File.AppendAllText(path, timestamp + "  -->  " + log + "\r\n\r\n");
             }
             catch (Exception e)
             {

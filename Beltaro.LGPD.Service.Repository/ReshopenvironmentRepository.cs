@@ -15,9 +15,9 @@ namespace Beltaro.LGPD.Service.Repository
         {
             var environments = new List<ReshopEnvironment>();
             var sqlUtil = new SqlUtil();
-            DataTable clientesVarejo = sqlUtil.ExecuteQueryCmd(" select * from RESHOP_AMBIENTE WHERE INATIVO = 0 ");
+            DataTable ambientes = sqlUtil.ExecuteQueryCmd(" select * from RESHOP_AMBIENTE WHERE INATIVO = 0 ");
 
-            foreach (DataRow row in clientesVarejo.Rows)
+            foreach (DataRow row in ambientes.Rows)
             {
                 var environment = new ReshopEnvironment();
                 environment.ClientId = row["CLIENT_ID"]?.ToString();
