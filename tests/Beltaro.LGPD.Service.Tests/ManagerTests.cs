@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Beltaro.LGPD.Service.Tests
 {
-    /// <summary>The manager window's jobs (10-13), through the classes that the window joins.</summary>
+    /// <summary>What the manager window does on open, list and save, through the classes that the window joins.</summary>
     [Collection("stand-ins")]
     public class ManagerTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Beltaro.LGPD.Service.Tests
 {
-    /// <summary>The rules that processing a package (job 6) rests on, through App.ProcessSyncPackages.</summary>
+    /// <summary>The rules that processing a package rests on, through App.ProcessSyncPackages.</summary>
     [Collection("stand-ins")]
     public class SyncRulesTests
     {

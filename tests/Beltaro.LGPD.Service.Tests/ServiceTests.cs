@@ -6,13 +6,13 @@ using Xunit;
 
 namespace Beltaro.LGPD.Service.Tests
 {
-    /// <summary>The service's jobs (1-9), through App as the service runs it.</summary>
+    /// <summary>The service's sync, through App as the service runs it.</summary>
     [Collection("stand-ins")]
-    public class ServiceJobTests
+    public class ServiceTests
     {
         private readonly StandIns _s;
 
-        public ServiceJobTests(StandIns standIns)
+        public ServiceTests(StandIns standIns)
         {
             _s = standIns;
             _s.Reset();
