@@ -53,7 +53,7 @@ namespace Beltaro.LGPD.Service.Manager.Utils
         }
 
         /// <summary>
-        /// Instalar ou desistalar o serviço.
+        /// Instalar ou desinstalar o serviço.
         /// </summary>
         /// <param name="doInstall"></param>
         public void InstallService(bool doInstall)
@@ -127,8 +127,8 @@ namespace Beltaro.LGPD.Service.Manager.Utils
         }
 
         /// <summary>
-        /// Configura o serviço para tentar reiniciar após a primeira e quanda falhar. Caso a segundo 
-        /// falhar o serviço não tenta reiniciar e permanece parado.
+        /// Configura o serviço para tentar reiniciar após a primeira e a segunda falha. Caso falhe
+        /// uma terceira vez, o serviço não tenta reiniciar e permanece parado.
         /// </summary>
         private static void SetRecoveryOptions(string serviceName)
         {
