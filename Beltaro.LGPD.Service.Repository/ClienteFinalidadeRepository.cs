@@ -40,9 +40,9 @@ namespace Beltaro.LGPD.Service.Repository
         {
             SqlUtil sqlUtil = new SqlUtil();
 
-            var consentido = finalidade.Permitido == true ? 1 : 0;
-            var termoVinculado = finalidade.TermoVinculado == true ? 1 : 0;
-            var termoVisualizado = finalidade.TermoVisualizado == true ? 1 : 0;
+            var consentido = finalidade.Permitido ? 1 : 0;
+            var termoVinculado = finalidade.TermoVinculado ? 1 : 0;
+            var termoVisualizado = finalidade.TermoVisualizado ? 1 : 0;
             DateTime? dataHora = finalidade.DataHora;
 
             string sqlCliVarFin =
@@ -54,9 +54,9 @@ namespace Beltaro.LGPD.Service.Repository
         public void UpdateClienteFinalidade(Finalidade finalidade, ClientesVarejo clientesVarejo, int id)
         {
             SqlUtil sqlUtil = new SqlUtil();
-            var consentido = finalidade.Permitido == true ? 1 : 0;
-            var termoVinculado = finalidade.TermoVinculado == true ? 1 : 0;
-            var termoVisualizado = finalidade.TermoVisualizado == true ? 1 : 0;
+            var consentido = finalidade.Permitido ? 1 : 0;
+            var termoVinculado = finalidade.TermoVinculado ? 1 : 0;
+            var termoVisualizado = finalidade.TermoVisualizado ? 1 : 0;
             DateTime? dataHora = finalidade.DataHora;
             sqlUtil.ExecuteNonQueryCmd($" update cliente_var_finalidade set consentido = {consentido}, "
                                         + "data_para_transferencia = getdate(), "
