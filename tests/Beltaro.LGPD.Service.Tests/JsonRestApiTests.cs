@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Beltaro.LGPD.Service.Tests
 {
-    /// <summary>JsonRestApi, through which the service logs in against a local HTTP listener.</summary>
+    /// <summary>JsonRestApi, through which the service logs in, against a local HTTP listener.</summary>
     public class JsonRestApiTests : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
